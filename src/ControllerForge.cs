@@ -40,6 +40,7 @@ public sealed class ControllerForgePlugin : BaseUnityPlugin
             ShowGearSpecs.Value = !ShowGearSpecs.Value;
 
         GearSpecsPanel.Refresh();
+        WheelPerformance.Frame();
     }
 
     private void OnDestroy()

@@ -8,6 +8,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using Valheim.UI;
+using ControllerForge;
 
 [HarmonyPatch(typeof(ItemGroupConfig), nameof(ItemGroupConfig.InitRadialConfig))]
 static class RefreshFoodWheelItemsPatch {
