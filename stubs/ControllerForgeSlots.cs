@@ -1,7 +1,7 @@
 // Replacement for Controller Forge Slots, the plug-in Controller Forge hard-depends on: a small working version
 // written from what Controller Forge calls. It extends the local player's 8x4 inventory by the rows its slots take
 // (equipment, ammo, food, misc and custom slots), keeps slot rows out of the game's own free-cell search, puts an
-// item into a free slot it fits when the regular rows are full, and asks the capacity filter wherever it adds.
+// item into a free slot it fits before the regular rows, and asks the capacity filter wherever it adds.
 // It is not the real Controller Forge Slots.
 namespace ControllerForgeSlots
 {
@@ -196,19 +196,22 @@ namespace ControllerForgeSlots
         }
     }
 
+    // An item that has no stack to join goes into a free slot it fits before the regular rows.
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem))]
     internal static class AddToSlotPatch
     {
-        private static void Postfix(Inventory __instance, ItemDrop.ItemData item, ref bool __result)
+        private static bool Prefix(Inventory __instance, ItemDrop.ItemData item, ref bool __result, bool __runOriginal)
         {
-            if (__result || !API.IsPlayerInventory(__instance) || item == null || item.m_stack <= 0 ||
-                !API.CapacityAllows(__instance, item, item.m_stack)) return;
+            if (!__runOriginal || !API.IsPlayerInventory(__instance) || item == null) return __runOriginal;
+            if (!API.CapacityAllows(__instance, item, item.m_stack)) { __result = false; return false; }
             Slot slot = API.FreeSlotFor(item);
-            if (slot == null) return;
+            if (slot == null || __instance.GetAllItems().Any(other => other.m_shared.m_name == item.m_shared.m_name &&
+                other.m_stack < other.m_shared.m_maxStackSize)) return true;
             item.m_gridPos = slot.GridPosition;
             __instance.m_inventory.Add(item);
             __instance.Changed(true, true);
             __result = true;
+            return false;
         }
     }
 }

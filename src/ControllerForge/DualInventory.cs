@@ -490,6 +490,7 @@ internal static class DualInventory {
     IEnumerable ammoSlots = Call("GetAmmoSlots") as IEnumerable;
     IEnumerable miscSlots = Call("GetMiscSlots") as IEnumerable;
     foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems())) {
+      if (item == Offering) continue;
       bool progression = IsProgressionItem(item);
       if (progression && (bool)Call("IsItemInSlot", item)) continue;
       IEnumerable slots = IsPotion(item)
@@ -1087,6 +1088,7 @@ internal static class DualInventory {
     HashSet<int> known = new HashSet<int>(occupied);
     known.UnionWith(empty);
     HashSet<int> retained = new HashSet<int>();
+    while (cells.Count < 20) cells.Add(-1);
     for (int index = 0; index < cells.Count; ++index)
       if (!known.Contains(cells[index]) || !retained.Add(cells[index])) cells[index] = -1;
     foreach (int key in occupied) {
