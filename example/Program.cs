@@ -79,6 +79,7 @@ public static class Program
             "place:" + (player.InPlaceMode() ? "on snap:" + player.GetManualSnapPoint() : "off"),
         };
         if (player.m_crouchInput) parts.Add("crouch");
+        if (!player.m_lookInput) parts.Add("look:off");
         if (Minimap.IsOpen()) parts.Add("map");
         RadialBase radial = Hud.instance.m_radialMenu;
         if (radial.Active)

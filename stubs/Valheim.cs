@@ -85,7 +85,12 @@ public class Game : MonoBehaviour
 
 public class Localization
 {
-    private readonly Dictionary<string, string> words = new Dictionary<string, string>();
+    private readonly Dictionary<string, string> words = new Dictionary<string, string>
+    {
+        { "msg_consumed", "Consumed" }, { "msg_added", "Added" }, { "msg_dropped", "Dropped" }, { "msg_noroom", "No room" },
+        { "msg_crafted", "Crafted" }, { "msg_missingrequirement", "Missing requirements" }, { "item_durability", "Durability" },
+        { "item_stack", "Stack" }, { "item_weight", "Weight" },
+    };
     public static Localization instance { get; } = new Localization();
     public void AddWord(string key, string text) { words[key] = text; }
     public string Localize(string text)

@@ -276,9 +276,9 @@ namespace Valheim.UI
             HandleInput();
             if (GetReleaseToUse != null && GetReleaseToUse())
             {
-                bool group = m_selected is GroupElement;
-                if (m_selectedByInput) TryInteract();
-                if (!group || !m_selectedByInput) QueuedClose();
+                bool group = m_selected is GroupElement, chosen = m_selectedByInput;
+                if (chosen) TryInteract();
+                if (!group || !chosen) QueuedClose();
                 return;
             }
             if (GetConfirm != null && GetConfirm()) TryInteract();
