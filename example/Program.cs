@@ -101,6 +101,11 @@ public static class Program
             parts.Add("build:" + Hud.instance.m_buildUi.GetCurrentList().DisplayName + "/" + (selected ? selected.name : "-"));
         }
         parts.Add("inv:" + Inventory());
+        Transform canvas = InventoryGui.instance.transform.parent;
+        Transform toggle = canvas.Find("ControllerForge_GearSpecsToggle"), specs = canvas.Find("ControllerForge_GearSpecs");
+        if (toggle && toggle.gameObject.activeSelf)
+            parts.Add("specs:" + (specs.gameObject.activeSelf ? specs.Find("GearSpecsText").GetComponent<TMP_Text>().text.Split('\n')[0]
+                .Replace("<b>", "").Replace("</b>", "") : "off") + "(" + toggle.Find("ToggleLabel").GetComponent<TMP_Text>().text + ")");
         ControllerForgeSlots.Slot offer = ControllerForgeSlots.API.FindSlot("ControllerForge.Offer");
         parts.Add("offer:" + Name(offer?.Item));
         return string.Join(" ", parts);
@@ -116,6 +121,7 @@ public static class Program
             Active(gui.m_player, "ControllerInventory_Weapons") ? "Gear" :
             Active(gui.m_player, "ControllerInventory_Main") ? "Supplies" : "game";
         var parts = new List<string> { view, "group:" + gui.GetActiveGroup() };
+        if (view == "chest") parts.Add("chest:" + string.Join(",", World.Chest.GetInventory().GetAllItems().Select(Name)));
         if (view == "crafting")
         {
             Transform strip = gui.m_crafting.Find("ControllerCraftSkin/ControllerForgeCategories");
