@@ -87,8 +87,8 @@ public class InventoryRuleTests
             session.Tap("Y");
             for (int stack = 0; stack < 14; stack++) World.Give("Stone", 50);
             Assert.NotEqual(0, inventory.GetEmptySlots());
+            Assert.False(session.Player.Pickup(ObjectDB.instance.GetItemPrefab("Resin")));
             ItemDrop.ItemData resin = Prefab("Resin").Clone();
-            Assert.False(DualInventory.HasSupplyCapacity(inventory, resin, 1));
             Assert.True(DualInventory.HasSupplyCapacity(inventory, Prefab("Wood").Clone(), 20));
             Assert.False(DualInventory.HasSupplyCapacity(inventory, Prefab("Wood").Clone(), 21));
             Assert.True(DualInventory.HasSupplyCapacity(World.Chest.GetInventory(), resin, 1));
