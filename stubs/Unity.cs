@@ -22,8 +22,6 @@ namespace UnityEngine
             set { if (this is Component component && !ReferenceEquals(component.m_gameObject, null)) component.m_gameObject.m_objectName = value; else m_objectName = value; }
         }
 
-        public int GetInstanceID() { return m_id; }
-
         private static bool Dead(Object value) { return ReferenceEquals(value, null) || value.m_destroyed; }
         public static implicit operator bool(Object value) { return !Dead(value); }
         public static bool operator ==(Object a, Object b) { return Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b); }
@@ -44,8 +42,6 @@ namespace UnityEngine
             }
             else value.m_destroyed = true;
         }
-
-        public static void DestroyImmediate(Object value) { Destroy(value); }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Copy(original, null); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Copy(original, parent); }
@@ -250,7 +246,6 @@ namespace UnityEngine
 
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
         public void SetAsLastSibling() { if (m_parent != null) SetSiblingIndex(m_parent.m_children.Count - 1); }
-        public int GetSiblingIndex() { return m_parent == null ? 0 : m_parent.m_children.IndexOf(this); }
         public void SetSiblingIndex(int index)
         {
             if (m_parent == null) return;

@@ -9,32 +9,24 @@ namespace UnityEngine.Events
 
     public class UnityEventBase
     {
-        // Persistent calls are the ones a scene sets up (the editor's calls in Unity).
-        protected List<KeyValuePair<string, UnityAction>> persistent = new List<KeyValuePair<string, UnityAction>>();
+        // Persistent calls are the ones a scene sets up (the editor's calls in Unity), by method name.
+        protected List<string> persistent = new List<string>();
         public int GetPersistentEventCount() { return persistent.Count; }
-        public string GetPersistentMethodName(int index) { return persistent[index].Key; }
+        public string GetPersistentMethodName(int index) { return persistent[index]; }
         internal UnityEventBase CopyPersistent()
         {
             var copy = (UnityEventBase)System.Activator.CreateInstance(GetType(), true);
-            copy.persistent = new List<KeyValuePair<string, UnityAction>>(persistent);
+            copy.persistent = new List<string>(persistent);
             return copy;
         }
     }
 
+    // Nothing clicks in the stand-in: listeners are kept, not called.
     public class UnityEvent : UnityEventBase
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
-        public void AddPersistentListener(string methodName, UnityAction call)
-        {
-            persistent.Add(new KeyValuePair<string, UnityAction>(methodName, call));
-        }
-        public void Invoke()
-        {
-            foreach (var call in persistent) call.Value?.Invoke();
-            foreach (UnityAction call in listeners.ToArray()) call();
-        }
+        public void AddPersistentListener(string methodName) { persistent.Add(methodName); }
     }
 }
 
@@ -81,7 +73,6 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.UI
 {
-    using System.Linq;
     using System.Runtime.CompilerServices;
     using UnityEngine.EventSystems;
 

@@ -162,7 +162,6 @@ public class Inventory
     public string m_name;
     public int m_width, m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    public Action m_onChanged;
 
     public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
 
@@ -256,11 +255,9 @@ public class Inventory
         return true;
     }
 
+    // The game recounts weight and tells its listeners here; the stand-in has neither.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Changed(bool updateWeight, bool callListeners)
-    {
-        if (callListeners) m_onChanged?.Invoke();
-    }
+    public void Changed(bool updateWeight, bool callListeners) { }
 }
 
 public class PieceTable : MonoBehaviour
@@ -358,7 +355,6 @@ public class Humanoid : Character
     public ItemDrop.ItemData GetAmmoItem() { return m_ammoItem; }
     public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
     public ItemDrop.ItemData GetLeftItem() { return m_leftItem; }
-    public bool IsItemEquiped(ItemDrop.ItemData item) { return item.m_equipped; }
     public void Message(string text) { m_messages.Add(Localization.instance.Localize(text)); }
     public void RemoveEquipAction(ItemDrop.ItemData item) { } // equip actions are instant here
 
@@ -661,8 +657,6 @@ public class UITooltip : MonoBehaviour
 {
     public static UITooltip m_current;
     public static GameObject m_tooltip;
-    public string m_topic = "", m_text = "";
-    public void Set(string topic, string text) { m_topic = topic; m_text = text; }
 }
 
 public class InventoryElement : MonoBehaviour
@@ -723,7 +717,6 @@ public class InventoryGrid : MonoBehaviour
             element.m_icon.sprite = item?.GetIcon();
             element.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
             element.m_equiped.enabled = item != null && item.m_equipped;
-            element.GetComponent<UITooltip>().Set(item?.m_shared.m_name ?? "", item?.GetTooltip() ?? "");
             Transform binding = element.transform.Find("binding");
             binding.GetComponent<TMP_Text>().text = element.Position.y == 0 ? (element.Position.x + 1).ToString() : "";
         }
@@ -942,8 +935,6 @@ public class InventoryGui : MonoBehaviour
             row.transform.Find("icon").GetComponent<Image>().sprite = recipe.m_item.m_itemData.GetIcon();
             row.transform.Find("name").GetComponent<TMP_Text>().text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
             row.transform.Find("selected").gameObject.SetActive(false);
-            int index = m_recipeList.Count;
-            row.GetComponent<Button>().onClick.AddListener(() => SetRecipe(index, false));
             m_recipeList.Add(row);
             m_availableRecipes.Add(new RecipeDataPair(recipe));
         }

@@ -94,7 +94,7 @@ public static class GameScene
         Add<Image>(inventory.m_info, "bkg", new Vector2(400, 500));
         UIGroupHandler infoGroup = Group(inventory.m_info);
         Button skills = Add<Button>(inventory.m_info, "Skills", new Vector2(200, 50));
-        skills.onClick.AddPersistentListener("OnOpenSkills", null);
+        skills.onClick.AddPersistentListener("OnOpenSkills");
         Add<Button>(inventory.m_info, "Trophies", new Vector2(200, 50)).transform.localPosition = new Vector3(0, -60, 0);
 
         inventory.m_crafting = Rect(root, "Crafting", new Vector2(600, 500));
