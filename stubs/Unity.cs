@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): a plain, rendering-free replacement of the engine parts that
 // Controller Forge and the game stand-in call. It is not Unity. Engine is the stand-in's own frame loop and
-// input device, used by the example host and the tests.
+// input device, used by the example host and the tests. UnityEngine.SceneManagement holds only an empty SceneManager,
+// for the namespace that src/ names.
 namespace UnityEngine
 {
     using System;
@@ -28,19 +29,11 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public override bool Equals(object other) { return ReferenceEquals(this, other); }
         public override int GetHashCode() { return m_id; }
-        public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
+        // Destroys a GameObject and its children; other objects (sprites, textures) stay, as nothing reads them after.
         public static void Destroy(Object value)
         {
-            if (Dead(value)) return;
-            if (value is GameObject gameObject) gameObject.DestroyTree();
-            else if (value is Component component)
-            {
-                if (component is MonoBehaviour behaviour) Engine.Call(behaviour, "OnDestroy");
-                component.m_destroyed = true;
-                if (component.m_gameObject) component.m_gameObject.m_components.Remove(component);
-            }
-            else value.m_destroyed = true;
+            if (value is GameObject gameObject && !Dead(value)) gameObject.DestroyTree();
         }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Copy(original, null); }
@@ -105,12 +98,6 @@ namespace UnityEngine
             if (value == null) return null;
             if (map.TryGetValue(value, out object mapped)) return mapped;
             if (value is Events.UnityEventBase unityEvent) return unityEvent.CopyPersistent();
-            if (value is Array array)
-            {
-                Array copy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
-                for (int index = 0; index < array.Length; index++) copy.SetValue(Remap(array.GetValue(index), map), index);
-                return copy;
-            }
             if (value is IList list && value.GetType().IsGenericType)
             {
                 IList copy = (IList)Activator.CreateInstance(value.GetType());
@@ -129,7 +116,6 @@ namespace UnityEngine
         internal bool m_active = true;
 
         internal GameObject(bool register) { }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             m_objectName = name;
@@ -142,7 +128,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return m_transform; } }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return m_active; } }
         public bool activeInHierarchy
         {
@@ -223,7 +208,6 @@ namespace UnityEngine
         public Transform GetChild(int index) { return m_children[index]; }
         public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
 
-        public void SetParent(Transform parent) { SetParent(parent, true); }
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             Vector3 world = position;
@@ -403,7 +387,6 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
         public static Vector2 operator -(Vector2 a) { return new Vector2(-a.x, -a.y); }
         public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
-        public static Vector2 operator *(float d, Vector2 a) { return a * d; }
         public static Vector2 operator /(Vector2 a, float d) { return new Vector2(a.x / d, a.y / d); }
         public static bool operator ==(Vector2 a, Vector2 b) { return (a - b).sqrMagnitude < 1e-10f; }
         public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }
@@ -425,11 +408,9 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero { get { return new Vector3(0, 0, 0); } }
         public static Vector3 one { get { return new Vector3(1, 1, 1); } }
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
-        public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
         public static bool operator ==(Vector3 a, Vector3 b) { return Math.Abs(a.x - b.x) + Math.Abs(a.y - b.y) + Math.Abs(a.z - b.z) < 1e-5f; }
         public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
         public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
@@ -445,9 +426,8 @@ namespace UnityEngine
 
     public struct Quaternion
     {
-        public Vector3 eulerAngles;
         public static Quaternion identity { get { return new Quaternion(); } }
-        public static Quaternion Euler(float x, float y, float z) { return new Quaternion { eulerAngles = new Vector3(x, y, z) }; }
+        public static Quaternion Euler(float x, float y, float z) { return new Quaternion(); }
     }
 
     public struct Color
@@ -689,11 +669,7 @@ namespace UnityEngine
                 methods[key] = method;
             }
             if (method == null) return;
-            try { method.Invoke(behaviour, null); }
-            catch (TargetInvocationException error)
-            {
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error.InnerException).Throw();
-            }
+            method.Invoke(behaviour, null);
         }
     }
 }

@@ -21,11 +21,10 @@ namespace UnityEngine.Events
         }
     }
 
-    // Nothing clicks in the stand-in: listeners are kept, not called.
+    // Nothing clicks in the stand-in: listeners are never called.
     public class UnityEvent : UnityEventBase
     {
-        private readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) { listeners.Add(call); }
+        public void AddListener(UnityAction call) { }
         public void AddPersistentListener(string methodName) { persistent.Add(methodName); }
     }
 }
@@ -36,21 +35,18 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public bool used { get; private set; }
-        public void Use() { used = true; }
+        public void Use() { }
     }
 
     public class AxisEventData : BaseEventData
     {
         public MoveDirection moveDir { get; set; }
-        public Vector2 moveVector { get; set; }
     }
 
     public class EventSystem : MonoBehaviour
     {
         private static readonly string[] Directions = { "DPadLeft", "DPadUp", "DPadRight", "DPadDown",
             "LStickLeft", "LStickUp", "LStickRight", "LStickDown" };
-        private static readonly Vector2[] Vectors = { new Vector2(-1, 0), new Vector2(0, 1), new Vector2(1, 0), new Vector2(0, -1) };
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
 
@@ -64,7 +60,7 @@ namespace UnityEngine.EventSystems
                 if (!Engine.Down(Directions[index])) continue;
                 UI.Selectable selectable = currentSelectedGameObject ? currentSelectedGameObject.GetComponent<UI.Selectable>() : null;
                 if (selectable && selectable.isActiveAndEnabled)
-                    selectable.OnMove(new AxisEventData { moveDir = (MoveDirection)(index % 4), moveVector = Vectors[index % 4] });
+                    selectable.OnMove(new AxisEventData { moveDir = (MoveDirection)(index % 4) });
                 return;
             }
         }
@@ -127,31 +123,15 @@ namespace UnityEngine.UI
             if (next) next.Select();
         }
 
-        public Selectable FindSelectableOnLeft() { return Find(navigation.selectOnLeft, new Vector2(-1, 0)); }
-        public Selectable FindSelectableOnRight() { return Find(navigation.selectOnRight, new Vector2(1, 0)); }
-        public Selectable FindSelectableOnUp() { return Find(navigation.selectOnUp, new Vector2(0, 1)); }
-        public Selectable FindSelectableOnDown() { return Find(navigation.selectOnDown, new Vector2(0, -1)); }
+        public Selectable FindSelectableOnLeft() { return Find(navigation.selectOnLeft); }
+        public Selectable FindSelectableOnRight() { return Find(navigation.selectOnRight); }
+        public Selectable FindSelectableOnUp() { return Find(navigation.selectOnUp); }
+        public Selectable FindSelectableOnDown() { return Find(navigation.selectOnDown); }
 
-        // Explicit navigation names the neighbour; automatic navigation takes the nearest selectable in that
-        // direction, scored as Unity does (alignment over distance).
-        private Selectable Find(Selectable explicitNeighbour, Vector2 direction)
+        // Explicit navigation names the neighbour; the stand-in moves along no other.
+        private Selectable Find(Selectable explicitNeighbour)
         {
-            if (navigation.mode == Navigation.Mode.Explicit) return explicitNeighbour;
-            if (navigation.mode != Navigation.Mode.Automatic) return null;
-            Vector2 origin = transform.position;
-            Selectable best = null;
-            float bestScore = 0f;
-            foreach (Selectable other in Resources.FindObjectsOfTypeAll<Selectable>())
-            {
-                if (other == this || !other.isActiveAndEnabled || !other.IsInteractable() ||
-                    other.navigation.mode == Navigation.Mode.None) continue;
-                Vector2 offset = (Vector2)other.transform.position - origin;
-                float along = offset.x * direction.x + offset.y * direction.y;
-                if (along <= 0f) continue;
-                float score = along / offset.sqrMagnitude;
-                if (score > bestScore) { bestScore = score; best = other; }
-            }
-            return best;
+            return navigation.mode == Navigation.Mode.Explicit ? explicitNeighbour : null;
         }
     }
 

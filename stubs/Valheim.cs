@@ -16,7 +16,6 @@ public struct Vector2i
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 
 // The game's button names over the stand-in's physical inputs (README lists the table).
@@ -228,26 +227,9 @@ public class Inventory
         Changed(true, true);
     }
 
-    public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item, int amount, int x, int y)
+    public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item, int x, int y)
     {
-        ItemDrop.ItemData target = GetItemAt(x, y);
-        if (target != null && target != item)
-        {
-            if (target.m_shared.m_name != item.m_shared.m_name) return false;
-            amount = Math.Min(amount, target.m_shared.m_maxStackSize - target.m_stack);
-            target.m_stack += amount;
-            from.RemoveItem(item, amount);
-            Changed(true, true);
-            return amount > 0;
-        }
-        if (amount < item.m_stack)
-        {
-            ItemDrop.ItemData part = item.Clone();
-            part.m_stack = amount;
-            item.m_stack -= amount;
-            item = part;
-        }
-        else from.m_inventory.Remove(item);
+        from.m_inventory.Remove(item);
         item.m_gridPos = new Vector2i(x, y);
         m_inventory.Add(item);
         from.Changed(true, true);
@@ -347,8 +329,6 @@ public class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
     protected ItemDrop.ItemData m_rightItem, m_leftItem, m_ammoItem, m_hiddenRightItem, m_hiddenLeftItem;
-    protected readonly Dictionary<ItemDrop.ItemData.ItemType, ItemDrop.ItemData> m_armor =
-        new Dictionary<ItemDrop.ItemData.ItemType, ItemDrop.ItemData>();
     public readonly List<string> m_messages = new List<string>();
 
     public Inventory GetInventory() { return m_inventory; }
@@ -358,11 +338,12 @@ public class Humanoid : Character
     public void Message(string text) { m_messages.Add(Localization.instance.Localize(text)); }
     public void RemoveEquipAction(ItemDrop.ItemData item) { } // equip actions are instant here
 
+    // Two-handed weapons and the bow take both hands.
     private static bool TwoHanded(ItemDrop.ItemData item)
     {
         var type = item?.m_shared.m_itemType;
         return type == ItemDrop.ItemData.ItemType.TwoHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft ||
-            type == ItemDrop.ItemData.ItemType.Attach_Atgeir;
+            type == ItemDrop.ItemData.ItemType.Attach_Atgeir || type == ItemDrop.ItemData.ItemType.Bow;
     }
 
     // Equipment goes to the hand or slot its type says; the item it replaces is unequipped.
@@ -390,21 +371,12 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Bow:
             case ItemDrop.ItemData.ItemType.Shield:
                 UnequipItem(m_leftItem, false);
-                if (TwoHanded(m_rightItem)) UnequipItem(m_rightItem, false);
+                if (TwoHanded(m_rightItem) || TwoHanded(item)) UnequipItem(m_rightItem, false);
                 m_leftItem = item;
                 break;
             case ItemDrop.ItemData.ItemType.Ammo:
                 UnequipItem(m_ammoItem, false);
                 m_ammoItem = item;
-                break;
-            case ItemDrop.ItemData.ItemType.Helmet:
-            case ItemDrop.ItemData.ItemType.Chest:
-            case ItemDrop.ItemData.ItemType.Legs:
-            case ItemDrop.ItemData.ItemType.Shoulder:
-            case ItemDrop.ItemData.ItemType.Utility:
-            case ItemDrop.ItemData.ItemType.Trinket:
-                if (m_armor.TryGetValue(item.m_shared.m_itemType, out var worn)) UnequipItem(worn, false);
-                m_armor[item.m_shared.m_itemType] = item;
                 break;
             default:
                 return false;
@@ -425,7 +397,6 @@ public class Humanoid : Character
         }
         if (m_leftItem == item) m_leftItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
-        if (m_armor.TryGetValue(item.m_shared.m_itemType, out var worn) && worn == item) m_armor.Remove(item.m_shared.m_itemType);
         item.m_equipped = false;
     }
 
@@ -481,7 +452,7 @@ public class Player : Humanoid
     private float m_radialHeld;
     private bool m_radialOpened;
     public int m_removedPieces;
-    public bool m_attackInput, m_secondaryAttackInput, m_blockInput, m_crouchInput, m_dodgeInput, m_lookInput;
+    public bool m_attackInput, m_blockInput, m_crouchInput, m_lookInput;
 
     public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
@@ -492,10 +463,8 @@ public class Player : Humanoid
     public void SetControls(bool attack, bool secondaryAttack, bool block, bool crouch, bool dodge)
     {
         m_attackInput = attack;
-        m_secondaryAttackInput = secondaryAttack;
         m_blockInput = block;
         m_crouchInput = crouch;
-        m_dodgeInput = dodge;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -620,7 +589,6 @@ public class Minimap : MonoBehaviour
 public class HotkeyBar : MonoBehaviour
 {
     public int m_selected;
-    public readonly List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
@@ -635,11 +603,8 @@ public class HotkeyBar : MonoBehaviour
         UpdateIcons(player);
     }
 
-    private void UpdateIcons(Player player)
-    {
-        m_items.Clear();
-        if (player) m_items.AddRange(player.GetInventory().GetAllItems().Where(item => item.m_gridPos.y == 0));
-    }
+    // The stand-in draws no hotbar icons.
+    private void UpdateIcons(Player player) { }
 }
 
 public class UIGroupHandler : MonoBehaviour
@@ -734,23 +699,23 @@ public class InventoryGrid : MonoBehaviour
             m_onSelected?.Invoke(this, m_inventory.GetItemAt(m_selected.x, m_selected.y), m_selected, Modifier.Select);
     }
 
-    // Moves the item onto the cell: onto an empty cell, onto a stack of the same item, or swapping with another item.
+    // Moves the item onto the cell: onto an empty cell, or swapping with another item.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
         ItemDrop.ItemData other = m_inventory.GetItemAt(pos.x, pos.y);
         if (other == item) return true;
-        if (other != null && (other.m_shared.m_name != item.m_shared.m_name || other.m_stack >= other.m_shared.m_maxStackSize))
+        if (other != null)
         {
             Vector2i from = item.m_gridPos;
             m_inventory.m_inventory.Remove(other);
-            m_inventory.MoveItemToThis(fromInventory, item, item.m_stack, pos.x, pos.y);
+            m_inventory.MoveItemToThis(fromInventory, item, pos.x, pos.y);
             other.m_gridPos = from;
             fromInventory.m_inventory.Add(other);
             fromInventory.Changed(true, true);
             return true;
         }
-        return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
+        return m_inventory.MoveItemToThis(fromInventory, item, pos.x, pos.y);
     }
 }
 

@@ -215,9 +215,6 @@ namespace Valheim.UI
         public void Open(IRadialConfig config, RadialMenuElement parent)
         {
             if (!CanOpen || config == null) return;
-            if (!RadialData.SO)
-                foreach (RadialDataInitializer initializer in Resources.FindObjectsOfTypeAll<RadialDataInitializer>())
-                    RadialData.Init(initializer._dataObject);
             LoadSettings();
             gameObject.SetActive(true);
             CurrentConfig = config;

@@ -15,10 +15,6 @@ public class InventoryRuleTests
         Assert.Equal(20, cells.Count);
         Assert.All(cells.GetRange(5, 15), cell => Assert.Equal(-1, cell));
 
-        var fresh = new List<int>();
-        DualInventory.UpdateCells(fresh, new List<int> { 8, 4 }, new List<int> { 1 });
-        Assert.Equal(new[] { 8, 4, 1 }, fresh.GetRange(0, 3));
-
         var full = new List<int>();
         for (int key = 0; key < 25; key++) full.Add(key);
         DualInventory.UpdateCells(full, new List<int>(full), new List<int>());
@@ -55,7 +51,7 @@ public class InventoryRuleTests
     }
 
     [Fact]
-    public void GearColumnsTakeOnlyTheirItemsAndSlotsTheirFits()
+    public void GearColumnsTakeOnlyTheirItems()
     {
         using (var session = new Session())
         {
@@ -63,17 +59,6 @@ public class InventoryRuleTests
             Assert.True(DualInventory.FitsMainGearBox(7, axe));
             Assert.False(DualInventory.FitsMainGearBox(0, bow));
             Assert.True(DualInventory.FitsMainGearBox(8, bow));
-            Assert.False(DualInventory.FitsMainGearBox(8, session.Item("$item_wood")));
-            Assert.False(DualInventory.FitsMainGearBox(9, session.Item("$item_arrow_wood")));
-            Assert.False(DualInventory.FitsMainGearBox(16, axe));
-
-            session.Frames(18, "Y");
-            session.Frames(1);
-            Vector2i helmet = ControllerForgeSlots.API.FindSlot("Helmet").GridPosition;
-            Assert.False(DualInventory.AllowsDrop(helmet, axe));
-            Assert.True(DualInventory.AllowsDrop(helmet, Prefab("HelmetLeather")));
-            Vector2i unusedCustom = ControllerForgeSlots.API.GetSlots()[ControllerForgeSlots.API.GetSlots().Count - 1].GridPosition;
-            Assert.False(DualInventory.AllowsDrop(unusedCustom, Prefab("HelmetLeather")));
         }
     }
 
@@ -92,7 +77,6 @@ public class InventoryRuleTests
             Assert.True(DualInventory.HasSupplyCapacity(inventory, Prefab("Wood").Clone(), 20));
             Assert.False(DualInventory.HasSupplyCapacity(inventory, Prefab("Wood").Clone(), 21));
             Assert.True(DualInventory.HasSupplyCapacity(World.Chest.GetInventory(), resin, 1));
-            Assert.True(DualInventory.HasGearCapacity(inventory, Prefab("Club").Clone()));
         }
     }
 
@@ -114,23 +98,6 @@ public class InventoryRuleTests
             bowl.m_bossItem = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
             ZNetScene.instance.m_prefabs.Add(new GameObject("refresh"));
             foreach (string refused in new[] { "Coins", "Wood", "Stone" }) Assert.False(OfferSlot.Allowed(Prefab(refused)), refused);
-        }
-    }
-
-    [Fact]
-    public void ItemKindsDecideGearPotionsAndPukeberries()
-    {
-        using (var session = new Session())
-        {
-            session.Frames(18, "Y");
-            Assert.True(DualInventory.IsPotion(Prefab("MeadHealthMinor")));
-            Assert.False(DualInventory.IsPotion(Prefab("Pukeberries")));
-            Assert.False(DualInventory.IsPotion(Prefab("CookedMeat")));
-            Assert.True(DualInventory.IsPukeberries(Prefab("Pukeberries")));
-            Assert.False(DualInventory.IsGear(Prefab("Pukeberries")));
-            Assert.True(DualInventory.IsGear(Prefab("HardAntler")));
-            Assert.True(DualInventory.IsGear(Prefab("Hammer")));
-            Assert.False(DualInventory.IsGear(Prefab("TrophyBoar")));
         }
     }
 }

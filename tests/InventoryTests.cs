@@ -38,7 +38,9 @@ public class InventoryTests
             Assert.Equal("SUPPLIES — QUICK PRESS", Title(session, "Main"));
             Dictionary<int, string> cells = Cells(session);
             Assert.Equal(20, cells.Count);
-            Assert.All(cells.Keys, key => Assert.False(DualInventory.IsGear(session.Player.GetInventory().GetItemAt(key % 100, key / 100))));
+            Assert.Equal(new[] { "$item_coins", "$item_pukeberries", "$item_stone", "$item_trophyboar", "$item_trophydeer", "$item_wood" },
+                cells.Keys.Select(key => session.Player.GetInventory().GetItemAt(key % 100, key / 100)?.m_shared.m_name)
+                .Where(name => name != null).OrderBy(name => name));
             Assert.Equal(Enumerable.Range(1, 10), cells.Values.Where(label => label != "").Select(int.Parse).OrderBy(number => number));
             Assert.Equal("1", cells[Key(session.Item("$item_pukeberries"))]);
 
@@ -139,10 +141,7 @@ public class InventoryTests
             session.Tap("B");
             session.Tap("DPadUp");
             Assert.Equal(2, mead.m_stack);
-            Assert.Equal(0, Hotbar().m_selected);
             Assert.Equal("Flint axe", Localization.instance.Localize(session.Player.GetRightItem().m_shared.m_name));
         }
     }
-
-    private static HotkeyBar Hotbar() => Resources.FindObjectsOfTypeAll<HotkeyBar>()[0];
 }

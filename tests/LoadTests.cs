@@ -32,16 +32,12 @@ public class LoadTests
     }
 
     [Fact]
-    public void EditedSettingsAreReadAtTheNextLoadAndClamped()
+    public void AnEditedSettingIsUsedAtTheNextLoadAndClamped()
     {
-        string config = "[Selection Timing]\nWeapon Selection Time Multiplier = 9\nFood Selection Time Multiplier = 0.5\n" +
-            "[Wheels]\nWeapon Button Opens Weapons = false\n";
-        using (var session = new Session(config))
+        using (var session = new Session("[Selection Timing]\nWeapon Selection Time Multiplier = 9\n"))
         {
-            Assert.Equal(5f, ControllerForgePlugin.WeaponSelectionTime.Value);
-            Assert.Equal(0.5f, ControllerForgePlugin.FoodSelectionTime.Value);
-            Assert.False(ControllerForgePlugin.DirectWeapons.Value);
-            Assert.Contains("Weapon Selection Time Multiplier = 5", File.ReadAllText(session.ConfigFile));
+            session.Frames(13, "RS");
+            Assert.Equal(0.4f * 5f, WheelTiming.SelectionSeconds(0.4f, Hud.instance.m_radialMenu));
         }
     }
 

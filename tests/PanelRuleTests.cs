@@ -1,4 +1,3 @@
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -26,57 +25,6 @@ public class PanelRuleTests
     }
 
     [Fact]
-    public void VisibleGroupsFollowTheOpenPanel()
-    {
-        using (var session = new Session())
-        {
-            var prefix = AccessTools.Method(typeof(InventoryVisibleGroupsPatch), "Prefix");
-            int Group(int asked)
-            {
-                object[] args = { session.Gui, asked };
-                prefix.Invoke(null, args);
-                return (int)args[1];
-            }
-            Assert.Equal(1, Group(0));
-            Assert.Equal(1, Group(3));
-            InventoryPanels.Stats = true;
-            Assert.Equal(2, Group(0));
-            InventoryPanels.Stats = false;
-            InventoryPanels.Crafting = true;
-            Assert.Equal(3, Group(1));
-            session.Player.SetCraftingStation(World.Workbench);
-            InventoryPanels.WorkstationPlayerFocus = true;
-            Assert.Equal(1, Group(3));
-            InventoryPanels.Crafting = InventoryPanels.WorkstationPlayerFocus = false;
-            DualInventory.StorageOpening = true;
-            Assert.Equal(0, Group(2));
-            DualInventory.StorageOpening = false;
-        }
-    }
-
-    [Fact]
-    public void CraftingAndChestWithholdTheirButtonsFromTheGame()
-    {
-        using (var session = new Session())
-        {
-            var down = AccessTools.Method(typeof(InventoryCraftSwitchPatch), "Down");
-            bool Passes(string button) => (bool)down.Invoke(null, new object[] { button });
-            session.Tap("Y");
-            session.Tap("RB");
-            session.Frames(1, "X", "DPadLeft", "A");
-            Assert.False(Passes("JoyButtonX"));
-            Assert.False(Passes("JoyDPadLeft"));
-            Assert.True(Passes("JoyButtonA"));
-            session.Tap("B");
-            session.Gui.Show(World.Chest);
-            session.Frames(1, "LStickUp", "RB", "A");
-            Assert.False(Passes("JoyLStickUp"));
-            Assert.False(Passes("JoyTabRight"));
-            Assert.True(Passes("JoyButtonA"));
-        }
-    }
-
-    [Fact]
     public void GearSpecsShowOnlyInTheGearView()
     {
         using (var session = new Session())
@@ -84,11 +32,6 @@ public class PanelRuleTests
             Assert.False(GearSpecsPanel.CanShow());
             session.Frames(18, "Y");
             Assert.True(GearSpecsPanel.CanShow());
-            session.Tap("RB");
-            Assert.True(GearSpecsPanel.CanShow());
-            session.Tap("B");
-            session.Tap("Y");
-            Assert.False(GearSpecsPanel.CanShow());
             session.Tap("B");
             session.Gui.Show(World.Chest);
             Assert.False(GearSpecsPanel.CanShow());

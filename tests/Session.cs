@@ -39,9 +39,14 @@ internal sealed class Session : IDisposable
         Directory.CreateDirectory(ConfigFolder);
         if (config != null) File.WriteAllText(ConfigFile, config);
         World.Build();
-        Chainloader.Load(ConfigFolder, typeof(ControllerForgeSlots.ControllerForgeSlotsPlugin));
-        beforeForge?.Invoke();
-        Chainloader.Load(ConfigFolder, typeof(ControllerForgePlugin));
+        if (beforeForge == null)
+            Chainloader.Load(ConfigFolder, typeof(ControllerForgePlugin), typeof(ControllerForgeSlots.ControllerForgeSlotsPlugin));
+        else
+        {
+            Chainloader.Load(ConfigFolder, typeof(ControllerForgeSlots.ControllerForgeSlotsPlugin));
+            beforeForge();
+            Chainloader.Load(ConfigFolder, typeof(ControllerForgePlugin));
+        }
         World.PlaceFoods();
     }
 

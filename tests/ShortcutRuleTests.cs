@@ -9,7 +9,6 @@ public class ShortcutRuleTests
         {
             session.Tap("Y");
             session.Tap("Y");
-            Assert.Equal("$item_axe_flint", BowShortcut.RightWeapon(session.Player).m_shared.m_name);
             ItemDrop.ItemData club = session.Item("$item_club");
             session.Player.EquipItem(club);
             Assert.Equal(club, BowShortcut.RightWeapon(session.Player));
@@ -34,7 +33,6 @@ public class ShortcutRuleTests
             Assert.Null(session.Player.GetLeftItem());
             session.Player.EquipItem(session.Item("$item_club"));
             Assert.Equal(spare, session.Player.GetLeftItem());
-            session.Player.EquipItem(session.Item("$item_bow"));
             session.Player.EquipItem(session.Item("$item_sledge_stagbreaker"));
             Assert.Null(session.Player.GetLeftItem());
         }

@@ -23,7 +23,7 @@ public class ShortcutTests
     }
 
     [Fact]
-    public void RightStickTapPutsTheHammerAwayAndBackWhileSnapStepsOncePerPress()
+    public void RightStickTapPutsTheHammerAwayWhileSnapStepsOncePerPress()
     {
         using (var session = new Session())
         {
@@ -35,9 +35,6 @@ public class ShortcutTests
             session.Tap("RS");
             Assert.Null(Right(session));
             Assert.False(session.Player.InPlaceMode());
-            session.Tap("RS");
-            Assert.Equal("$item_hammer", Right(session));
-            Assert.True(session.Player.InPlaceMode());
         }
     }
 

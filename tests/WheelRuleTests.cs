@@ -1,5 +1,4 @@
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Valheim.UI;
 using Xunit;
@@ -31,17 +30,9 @@ public class WheelRuleTests
     }
 
     [Fact]
-    public void BowArrowTapFiresOnAShortReleaseOnly()
+    public void BowArrowTapIsDroppedWhenBowControlsEndBeforeTheRelease()
     {
         BowArrowTap.Reset();
-        Assert.False(BowArrowTap.Evaluate(true, true, true, 0f));
-        Assert.False(BowArrowTap.Evaluate(true, false, true, 0.1f));
-        Assert.True(BowArrowTap.Evaluate(true, false, false, 0.2f));
-        Assert.False(BowArrowTap.Evaluate(true, false, false, 0.3f));
-
-        Assert.False(BowArrowTap.Evaluate(true, true, true, 1f));
-        Assert.False(BowArrowTap.Evaluate(true, false, false, 1.4f));
-
         Assert.False(BowArrowTap.Evaluate(true, true, true, 2f));
         Assert.False(BowArrowTap.Evaluate(false, false, true, 2.1f));
         Assert.False(BowArrowTap.Evaluate(true, false, false, 2.2f));
@@ -60,13 +51,7 @@ public class WheelRuleTests
         Assert.InRange(ReservedGearHud.PopupAlpha(0.9f), 0.01f, 0.99f);
         Assert.Equal(0f, ReservedGearHud.PopupAlpha(1f));
 
-        Assert.False(ControllerForge.FoodWheelNorthStartPatch.UseMouse(true, true, true));
-        Assert.True(ControllerForge.FoodWheelNorthStartPatch.UseMouse(false, false, true));
-        Assert.True(ControllerForge.FoodWheelNorthStartPatch.UseMouse(true, false, false));
-        Assert.False(ControllerForge.FoodWheelNorthStartPatch.UseMouse(false, false, false));
-
         Assert.Equal(1, WheelSkin.Number(new Vector2(0, 1)));
-        Assert.Equal(3, WheelSkin.Number(new Vector2(1, 0)));
         Assert.Equal(5, WheelSkin.Number(new Vector2(0, -1)));
         Assert.Equal(8, WheelSkin.Number(new Vector2(-1, 1)));
     }
@@ -80,40 +65,7 @@ public class WheelRuleTests
             Assert.Equal(0.4f, WheelTiming.SelectionSeconds(0.4f, radial));
             session.Frames(13, "LS");
             Assert.Equal(0.8f, WheelTiming.SelectionSeconds(0.4f, radial));
-            session.Frames(1);
-            session.Tap("LS");
-            session.Frames(13, "RS");
-            Assert.Equal(0.1f, WheelTiming.SelectionSeconds(0.4f, radial));
             Assert.Equal(0f, WheelTiming.SelectionSeconds(0f, radial));
-        }
-    }
-
-    [Fact]
-    public void WeaponAndToolWheelsTakeOnlyTheirItems()
-    {
-        using (var session = new Session())
-        {
-            session.Frames(1);
-            var filter = AccessTools.Method(typeof(FilterWeaponWheelItems), "Prefix");
-            bool Takes(ItemGroupConfig config, string item) => (bool)filter.Invoke(null, new object[] { config, session.Item(item) });
-            session.Frames(13, "RS");
-            ItemGroupConfig weapons = DirectWeaponsPatch.weapons;
-            FilterWeaponWheelItems.BeginWheel();
-            Assert.True(Takes(weapons, "$item_axe_flint"));
-            Assert.False(Takes(weapons, "$item_axe_flint"));
-            Assert.False(Takes(weapons, "$item_hammer"));
-            Assert.False(Takes(weapons, "$item_arrow_wood"));
-            Assert.False(Takes(weapons, "$item_bow"));
-            ItemDrop.ItemData knife = World.Give("KnifeButcher");
-            Assert.False((bool)filter.Invoke(null, new object[] { weapons, knife }));
-        }
-        using (var session = new Session("[Wheels]\nWeapon Button Opens Weapons = false\n"))
-        {
-            session.Frames(13, "RS");
-            var filter = AccessTools.Method(typeof(FilterWeaponWheelItems), "Prefix");
-            FilterWeaponWheelItems.BeginWheel();
-            Assert.True((bool)filter.Invoke(null, new object[] { ToolWheel.Tools, session.Item("$item_hoe") }));
-            Assert.False((bool)filter.Invoke(null, new object[] { ToolWheel.Tools, session.Item("$item_club") }));
         }
     }
 

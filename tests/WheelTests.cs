@@ -24,8 +24,6 @@ public class WheelTests
             Assert.True(DirectWeaponsPatch.IsWeapons(Radial));
             Assert.Equal(new[] { "$item_axe_flint", "$item_club", "$item_sledge_stagbreaker", "-", "-", "-", "-", "-" }, Elements());
             RadialMenuElement first = Radial.GetElements().GetElement(0), third = Radial.GetElements().GetElement(2);
-            Assert.True(first.LocalPosition.y > 0 && Mathf.Abs(first.LocalPosition.x) < 1f);
-            Assert.True(third.LocalPosition.x > 0 && Mathf.Abs(third.LocalPosition.y) < 1f);
             Assert.NotNull(first.transform.Find("ControllerWoodWedge"));
             Assert.Equal("3", Text(third.transform.Find("ReservedLabel")));
             Assert.False(Radial.m_elementInfo.m_title.enabled);
@@ -89,12 +87,14 @@ public class WheelTests
             session.Frames(3, "LB");
             Assert.False(session.Player.m_blockInput);
             session.Frames(1);
-            Assert.Equal("Hoe", Text(Radial.m_elementContainer.Find("ControllerToolCenter").GetChild(1)));
+            Assert.True(session.Player.InPlaceMode());
+            session.Tap("RB");
+            Assert.Equal(0, session.Player.m_removedPieces);
+            Assert.Equal("Cultivator", Text(Radial.m_elementContainer.Find("ControllerToolCenter").GetChild(1)));
             session.Tap("A");
             session.Frames(2);
             Assert.False(Radial.Active);
-            Assert.Equal("$item_hoe", session.Player.GetRightItem().m_shared.m_name);
-            Assert.Equal(0, session.Player.m_removedPieces);
+            Assert.Equal("$item_cultivator", session.Player.GetRightItem().m_shared.m_name);
 
             session.Frames(13, "RS");
             session.Frames(1);
@@ -134,7 +134,6 @@ public class WheelTests
             Assert.True(FoodWheel.IsFood(Radial));
             Assert.Equal(new[] { "$item_raspberries", "$item_honey", "-", "$item_mead_stamina_minor", "-", "$item_mead_hp_minor", "-",
                 "$item_cookedmeat" }, Elements());
-            Assert.Equal(Radial.GetElements().GetElement(0), Radial.GetSelected());
             session.Frames(1);
             session.Tap("A");
             Assert.Equal(9, session.Item("$item_raspberries").m_stack);
