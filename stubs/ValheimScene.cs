@@ -41,7 +41,6 @@ public static class GameScene
         grid.m_uiGroup = group;
         grid.m_onSelected = gui.OnSelectedItem;
         RectTransform element = Rect(prefabs, "InventoryElement", new Vector2(64, 64), typeof(Image), typeof(Button), typeof(UITooltip), typeof(InventoryElement));
-        element.GetComponent<Button>().navigation = new Navigation { mode = Navigation.Mode.None };
         var item = element.GetComponent<InventoryElement>();
         item.m_icon = Add<Image>(element, "icon", new Vector2(56, 56));
         item.m_amount = Add<TMP_Text>(element, "amount", new Vector2(56, 20));
@@ -125,7 +124,6 @@ public static class GameScene
         }
         inventory.m_recipeRequirementList = requirements;
         RectTransform row = Rect(prefabs, "RecipeElement", new Vector2(280, 30), typeof(Image), typeof(Button));
-        row.GetComponent<Button>().navigation = new Navigation { mode = Navigation.Mode.None };
         Add<Image>(row, "icon", new Vector2(28, 28));
         Add<TMP_Text>(row, "name", new Vector2(240, 28));
         Add<Image>(row, "selected", new Vector2(280, 30));
