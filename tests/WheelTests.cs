@@ -61,6 +61,7 @@ public class WheelTests
             Assert.True(session.Player.InPlaceMode());
 
             session.Frames(1);
+            Assert.True(session.Player.InPlaceMode());
             session.Frames(13, "RS");
             session.Frames(1);
             session.Frames(22, "LStickUp", "LStickRight");

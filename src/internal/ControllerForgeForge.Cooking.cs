@@ -334,6 +334,7 @@ internal static class ToolWheel
         {
             if (!closeArmed || !WheelInput.Down("JoyHide")) return false;
             closeArmed = false;
+            ArrowClosePressGuard.Consume();
             return true;
         };
         closeArmed = false;
