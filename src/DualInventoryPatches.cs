@@ -76,7 +76,7 @@ internal static class DualInventoryLayoutPatch
 [HarmonyPatch(typeof(InventoryGrid), "UpdateGamepad")]
 internal static class DualInventoryNavigationPatch
 {
-    private static bool Direction(string s) { return s.StartsWith("JoyDPad") || s.StartsWith("JoyLStick"); }
+    private static bool Direction(string button) { return button.StartsWith("JoyDPad") || button.StartsWith("JoyLStick"); }
 
     [HarmonyPrefix]
     static void Prefix(InventoryGrid __instance)
@@ -85,16 +85,16 @@ internal static class DualInventoryNavigationPatch
         DualInventory.Navigate(__instance);
     }
 
-    static bool ReadDown(string s, InventoryGrid grid)
+    static bool ReadDown(string button, InventoryGrid grid)
     {
-        if (!DualInventory.IsPlayerGrid(grid)) return DualInventory.Down(s);
-        if (Direction(s)) return false;
-        return DualInventory.Down(s);
+        if (!DualInventory.IsPlayerGrid(grid)) return DualInventory.Down(button);
+        if (Direction(button)) return false;
+        return DualInventory.Down(button);
     }
 
-    static bool ReadHeld(string s, InventoryGrid grid)
+    static bool ReadHeld(string button, InventoryGrid grid)
     {
-        return (!DualInventory.IsPlayerGrid(grid) || !Direction(s)) && DualInventory.Held(s);
+        return (!DualInventory.IsPlayerGrid(grid) || !Direction(button)) && DualInventory.Held(button);
     }
 
     static readonly MethodInfo Down = AccessTools.Method(AccessTools.TypeByName("ZInput"), "GetButtonDown");
@@ -103,18 +103,18 @@ internal static class DualInventoryNavigationPatch
     [HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
-        foreach (var s in instructions)
+        foreach (var instruction in instructions)
         {
-            bool button = s.Calls(Down), held = s.Calls(Held);
-            if (button || held)
+            bool down = instruction.Calls(Down), held = instruction.Calls(Held);
+            if (down || held)
             {
-                MethodInfo wrapper = AccessTools.Method(typeof(DualInventoryNavigationPatch), button ? "ReadDown" : "ReadHeld");
-                s.opcode = OpCodes.Ldarg_0;
-                s.operand = null;
-                yield return s;
+                MethodInfo wrapper = AccessTools.Method(typeof(DualInventoryNavigationPatch), down ? "ReadDown" : "ReadHeld");
+                instruction.opcode = OpCodes.Ldarg_0;
+                instruction.operand = null;
+                yield return instruction;
                 yield return new CodeInstruction(OpCodes.Call, wrapper);
             }
-            else yield return s;
+            else yield return instruction;
         }
     }
 }

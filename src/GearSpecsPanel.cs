@@ -79,16 +79,16 @@ internal static class GearSpecsPanel
 
     private static void TextProperty(Component target, string name, object value)
     {
-        PropertyInfo p = AccessTools.Property(TextType, name);
-        if (p != null) p.SetValue(target, value, null);
+        PropertyInfo property = AccessTools.Property(TextType, name);
+        if (property != null) property.SetValue(target, value, null);
     }
 
     private static RectTransform FramedPrompt(string name, RectTransform parent)
     {
-        GameObject g = new GameObject(name, typeof(RectTransform), typeof(Image));
-        RectTransform rect = g.transform as RectTransform;
+        GameObject prompt = new GameObject(name, typeof(RectTransform), typeof(Image));
+        RectTransform rect = prompt.transform as RectTransform;
         rect.SetParent(parent, false);
-        Image image = g.GetComponent<Image>();
+        Image image = prompt.GetComponent<Image>();
         image.sprite = DualInventory.Frame();
         image.type = Image.Type.Tiled;
         image.pixelsPerUnitMultiplier = 3f;
@@ -107,13 +107,13 @@ internal static class GearSpecsPanel
         start.sizeDelta = new Vector2(82f, 82f);
         for (int i = 0; i < 3; i++)
         {
-            GameObject g = new GameObject("MenuLine" + i, typeof(RectTransform), typeof(Image));
-            RectTransform line = g.transform as RectTransform;
+            GameObject menuLine = new GameObject("MenuLine" + i, typeof(RectTransform), typeof(Image));
+            RectTransform line = menuLine.transform as RectTransform;
             line.SetParent(start, false);
             line.pivot = line.anchorMin = line.anchorMax = new Vector2(0.5f, 0.5f);
             line.anchoredPosition = new Vector2(0f, 16f - i * 16f);
             line.sizeDelta = new Vector2(40f, 7f);
-            Image image = g.GetComponent<Image>();
+            Image image = menuLine.GetComponent<Image>();
             image.color = new Color(0.98f, 0.78f, 0.38f, 1f);
             image.raycastTarget = false;
         }
@@ -158,13 +158,13 @@ internal static class GearSpecsPanel
         if ((frame && frame.parent != parent) || (togglePrompt && togglePrompt.parent != parent)) Destroy();
         if (!frame)
         {
-            GameObject g = new GameObject("ControllerForge_GearSpecs", typeof(RectTransform), typeof(Image), typeof(CanvasGroup));
-            frame = g.transform as RectTransform;
+            GameObject panel = new GameObject("ControllerForge_GearSpecs", typeof(RectTransform), typeof(Image), typeof(CanvasGroup));
+            frame = panel.transform as RectTransform;
             frame.SetParent(parent, false);
-            CanvasGroup group = g.GetComponent<CanvasGroup>();
+            CanvasGroup group = panel.GetComponent<CanvasGroup>();
             group.interactable = false;
             group.blocksRaycasts = false;
-            Image image = g.GetComponent<Image>();
+            Image image = panel.GetComponent<Image>();
             image.sprite = DualInventory.Frame();
             image.type = Image.Type.Tiled;
             image.pixelsPerUnitMultiplier = 3f;

@@ -31,8 +31,8 @@ internal static class HammerBuildMenuFavoritesPatch
                 if (value == null) continue;
                 string name = value.GetType().Name;
                 string display = null;
-                PropertyInfo display_property = AccessTools.Property(value.GetType(), "DisplayName");
-                if (display_property != null) display = display_property.GetValue(value, null) as string;
+                PropertyInfo displayProperty = AccessTools.Property(value.GetType(), "DisplayName");
+                if (displayProperty != null) display = displayProperty.GetValue(value, null) as string;
                 if ((!string.IsNullOrEmpty(name) && name.IndexOf("favorite", StringComparison.OrdinalIgnoreCase) >= 0)
                     || (!string.IsNullOrEmpty(display) && display.IndexOf("favorite", StringComparison.OrdinalIgnoreCase) >= 0))
                 {

@@ -115,9 +115,9 @@ internal static class InventoryVisibleGroupsPatch
         else if (InventoryPanels.Stats) __0 = 2;
         else
         {
-            bool caching = __instance.IsContainerOpen() || DualInventory.StorageOpening;
-            if (__0 > 1) __0 = caching ? 0 : 1;
-            if (__0 < 0 || (__0 == 0 && !caching)) __0 = 1;
+            bool storage = __instance.IsContainerOpen() || DualInventory.StorageOpening;
+            if (__0 > 1) __0 = storage ? 0 : 1;
+            if (__0 < 0 || (__0 == 0 && !storage)) __0 = 1;
         }
     }
 }

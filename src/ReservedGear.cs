@@ -52,9 +52,9 @@ internal static class StatsSkin
                 root.anchorMin = Vector2.zero;
                 root.anchorMax = Vector2.one;
                 root.offsetMin = root.offsetMax = Vector2.zero;
-                var image2 = layer.GetComponent<Image>();
-                image2.raycastTarget = false;
-                panels.Add(image2);
+                var layerImage = layer.GetComponent<Image>();
+                layerImage.raycastTarget = false;
+                panels.Add(layerImage);
             }
             foreach (var image in panels)
                 if (image)

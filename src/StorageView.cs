@@ -455,10 +455,10 @@ internal static class ItemInfoLayout {
         Camera outputCamera = output.renderMode == RenderMode.ScreenSpaceOverlay ?
             null : output.worldCamera;
         frame.GetWorldCorners(PanelCorners);
-        Vector2 rightMiddle = RectTransformUtility.WorldToScreenPoint(
+        Vector2 panelTopLeft = RectTransformUtility.WorldToScreenPoint(
             sourceCamera, PanelCorners[1]);
         Vector2 size = ScreenSize(live, outputCamera, TooltipCorners);
-        Vector2 screenTopLeft = rightMiddle + new Vector2(
+        Vector2 screenTopLeft = panelTopLeft + new Vector2(
             TooltipInsetPixels, 20f);
         Vector2 pivot = new Vector2(
             screenTopLeft.x + live.pivot.x * size.x,
