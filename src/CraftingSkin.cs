@@ -591,7 +591,7 @@ internal static class CraftingSkin
             if (!warned)
             {
                 warned = true;
-                DualInventory.Log("Crafting appearance: " + (error == null ? null : error.ToString()));
+                DualInventory.Log("Crafting appearance: " + error);
             }
         }
     }

@@ -203,7 +203,7 @@ internal static class DualInventory {
     string name = item.m_shared.m_name;
     return name == "$item_pukeberries" || name == "$item_pukeperries" ||
         name == "$item_bukeberries" || name == "$item_bukeperries" ||
-        (bool)item.m_dropPrefab && (
+        item.m_dropPrefab && (
             string.Equals(item.m_dropPrefab.name, "Pukeberries",
                 StringComparison.OrdinalIgnoreCase) ||
             string.Equals(item.m_dropPrefab.name, "Bukeperries",
@@ -453,15 +453,14 @@ internal static class DualInventory {
   internal static bool IsProgressionItem(ItemDrop.ItemData item) {
     if (item == null || item.m_shared == null) return false;
     return item.m_shared.m_questItem ||
-        ((bool)item.m_dropPrefab && item.m_dropPrefab.name == "CryptKey") ||
+        (item.m_dropPrefab && item.m_dropPrefab.name == "CryptKey") ||
         bossDropNames.Contains(item.m_shared.m_name);
   }
 
   // Adapter slots own progression items, potions, and arrows. Everything
   // else stays in the regular grid.
   private static void MoveSpecialItems(Inventory inventory) {
-    MethodInfo move = MoveToSlot;
-    if (move == null) return;
+    if (MoveToSlot == null) return;
     List<object> potionSlots = new List<object>();
     for (int index = 0; index < 5; index++)
       potionSlots.Add(Call("FindSlot", PotionID + index.ToString()));
@@ -506,7 +505,7 @@ internal static class DualInventory {
         foreach (object slot in slots) {
           if (slot == null || !(bool)Get(slot, "IsActive") || !(bool)Get(slot, "IsFree") ||
               !ItemFits(slot, item)) continue;
-          if ((bool)move.Invoke(null, new object[] { item, slot })) break;
+          if ((bool)MoveToSlot.Invoke(null, new object[] { item, slot })) break;
         }
     }
   }
@@ -1337,7 +1336,7 @@ internal static class DualInventory {
     if (all == null) return;
     foreach (InventoryElement element in all)
       if (Key(ElementPosition.GetValue(element, null)) == selected) {
-        UnityEngine.UI.Selectable selectable = element.GetComponent<UnityEngine.UI.Selectable>();
+        Selectable selectable = element.GetComponent<Selectable>();
         if (selectable) selectable.Select();
         break;
       }
@@ -1375,7 +1374,7 @@ internal static class DualInventory {
     if (selected != current && all != null)
       foreach (InventoryElement element in all)
         if (Key(ElementPosition.GetValue(element, null)) == selected) {
-          UnityEngine.UI.Selectable selectable = element.GetComponent<UnityEngine.UI.Selectable>();
+          Selectable selectable = element.GetComponent<Selectable>();
           if (!selectable) break;
           selectable.Select();
           break;

@@ -1,7 +1,9 @@
 using BepInEx;
 using HarmonyLib;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -118,8 +120,7 @@ internal static class GearSpecsPanel
             image.raycastTarget = false;
         }
 
-        object value = AccessTools.Field(typeof(InventoryGui), "m_playerName").GetValue(gui);
-        Component source = value as Component;
+        Component source = AccessTools.Field(typeof(InventoryGui), "m_playerName").GetValue(gui) as Component;
         Component target = source ? source.GetComponent(TextType) : fallback;
         if (!target) target = fallback;
         GameObject textObject = UnityEngine.Object.Instantiate(target.gameObject, togglePrompt, false);
@@ -127,7 +128,7 @@ internal static class GearSpecsPanel
         toggleText = textObject.GetComponent(TextType);
         foreach (Graphic graphic in textObject.GetComponentsInChildren<Graphic>(true)) graphic.raycastTarget = false;
         foreach (Image image in textObject.GetComponentsInChildren<Image>(true)) image.enabled = false;
-        if (toggleText is Graphic) (toggleText as Graphic).enabled = true;
+        if (toggleText is Graphic toggleGraphic) toggleGraphic.enabled = true;
         RectTransform rectTransform = textObject.transform as RectTransform;
         rectTransform.anchorMin = Vector2.zero;
         rectTransform.anchorMax = Vector2.one;
@@ -147,8 +148,7 @@ internal static class GearSpecsPanel
 
     private static bool Build(InventoryGui gui)
     {
-        object templateValue = DescriptionTemplate.GetValue(gui);
-        Component template = templateValue as Component;
+        Component template = DescriptionTemplate.GetValue(gui) as Component;
         Component source = template ? template.GetComponent(TextType) : null;
         Canvas canvas = gui.GetComponentInParent<Canvas>();
         if (!source || !canvas) return false;
@@ -175,7 +175,7 @@ internal static class GearSpecsPanel
             text = textObject.GetComponent(TextType);
             foreach (Graphic graphic in textObject.GetComponentsInChildren<Graphic>(true)) graphic.raycastTarget = false;
             foreach (Image textImage in textObject.GetComponentsInChildren<Image>(true)) textImage.enabled = false;
-            if (text is Graphic) (text as Graphic).enabled = true;
+            if (text is Graphic textGraphic) textGraphic.enabled = true;
             textObject.SetActive(true);
             RectTransform rectTransform = textObject.transform as RectTransform;
             rectTransform.anchorMin = Vector2.zero;
@@ -234,8 +234,7 @@ internal static class GearSpecsPanel
             RefreshToggle(enabled);
             if (!enabled) { HideSpecs(); return; }
 
-            object gridValue = PlayerGrid.GetValue(gui);
-            InventoryGrid grid = gridValue as InventoryGrid;
+            InventoryGrid grid = PlayerGrid.GetValue(gui) as InventoryGrid;
             if (!grid) { HideSpecs(); return; }
             int key = DualInventory.Key(DualInventory.Selected.GetValue(grid));
             ItemDrop.ItemData item = DualInventory.Visible.ContainsKey(key) ? ItemAtKey(grid.GetInventory(), key) : null;
@@ -243,8 +242,7 @@ internal static class GearSpecsPanel
             if (lastItem != item || Time.unscaledTime >= nextRefresh)
             {
                 object locale = LocalizationInstance.GetValue(null, null);
-                object localized = Localize.Invoke(locale, new object[] { "<b>" + item.m_shared.m_name + "</b>\n\n" + item.GetTooltip(-1) });
-                string value = (string)localized;
+                string value = (string)Localize.Invoke(locale, new object[] { "<b>" + item.m_shared.m_name + "</b>\n\n" + item.GetTooltip(-1) });
                 if (value != lastText) TextValue.SetValue(text, value, null);
                 lastText = value;
                 lastItem = item;
@@ -291,11 +289,11 @@ internal static class BuildSnapStickPatch
     }
 
     [HarmonyTranspiler]
-    private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+    private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         foreach (CodeInstruction instruction in instructions)
         {
-            if (instruction.opcode == System.Reflection.Emit.OpCodes.Call && instruction.operand is MethodInfo method && method.Name == "GetButtonUp" && method.DeclaringType.Name == "ZInput")
+            if (instruction.opcode == OpCodes.Call && instruction.operand is MethodInfo method && method.Name == "GetButtonUp" && method.DeclaringType.Name == "ZInput")
                 instruction.operand = suppressedSnap;
             yield return instruction;
         }

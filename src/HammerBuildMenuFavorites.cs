@@ -18,9 +18,8 @@ internal static class HammerBuildMenuFavoritesPatch
         {
             Player player = Player.m_localPlayer;
             if (!player || !__instance || PieceLists == null || RightItem == null) return;
-            object item = RightItem.GetValue(player);
-            ItemDrop.ItemData data = item as ItemDrop.ItemData;
-            if (data == null || data.m_shared == null || data.m_shared.m_name != "$item_hammer") return;
+            ItemDrop.ItemData item = RightItem.GetValue(player) as ItemDrop.ItemData;
+            if (item == null || item.m_shared == null || item.m_shared.m_name != "$item_hammer") return;
             IList lists = PieceLists.GetValue(__instance) as IList;
             if (lists == null || lists.Count == 0) return;
 

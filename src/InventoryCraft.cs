@@ -135,16 +135,15 @@ internal static class InventoryCraftSwitchPatch
         bool left = ShoulderInput.LeftDown || WheelInput.Down("JoyTabLeft");
         bool right = ShoulderInput.RightDown || WheelInput.Down("JoyTabRight");
         if (left == right) return false;
-        bool rightSide = right;
         int group = ActiveGroup != null ? (int)ActiveGroup.GetValue(gui) : -1;
-        if (group == 1 && DualInventory.StorageAreaSelected(rightSide))
+        if (group == 1 && DualInventory.StorageAreaSelected(right))
         {
             if (SelectGroup != null) SelectGroup.Invoke(gui, new object[] { 0, false });
         }
         else
         {
             if (SelectGroup != null) SelectGroup.Invoke(gui, new object[] { 1, false });
-            DualInventory.FocusStorageArea(rightSide);
+            DualInventory.FocusStorageArea(right);
         }
         return true;
     }
@@ -156,8 +155,7 @@ internal static class InventoryCraftSwitchPatch
         bool left = ShoulderInput.LeftDown || WheelInput.Down("JoyTabLeft");
         bool right = ShoulderInput.RightDown || WheelInput.Down("JoyTabRight");
         if (left == right) return false;
-        bool rightSide = right;
-        if (InventoryPanels.WorkstationPlayerFocus && DualInventory.StorageAreaSelected(rightSide))
+        if (InventoryPanels.WorkstationPlayerFocus && DualInventory.StorageAreaSelected(right))
         {
             InventoryPanels.WorkstationPlayerFocus = false;
             if (SelectGroup != null) SelectGroup.Invoke(gui, new object[] { 3, false });
@@ -166,7 +164,7 @@ internal static class InventoryCraftSwitchPatch
         {
             InventoryPanels.WorkstationPlayerFocus = true;
             if (SelectGroup != null) SelectGroup.Invoke(gui, new object[] { 1, false });
-            DualInventory.FocusStorageArea(rightSide);
+            DualInventory.FocusStorageArea(right);
         }
         return true;
     }

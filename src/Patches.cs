@@ -57,7 +57,7 @@ static class EquipShieldWithWeapon {
   [HarmonyPostfix]
   static void Postfix(Humanoid __instance, ItemDrop.ItemData item, bool __result) {
     Player player = Player.m_localPlayer;
-    if (!__result || (UnityEngine.Object)__instance != (UnityEngine.Object)player || item == null
+    if (!__result || __instance != player || item == null
         || item.m_shared == null || ReservedGear.IsButcherKnife(item)
         || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.OneHandedWeapon) return;
     var leftItem = AccessTools.Field(typeof(Humanoid), "m_leftItem").GetValue(player) as ItemDrop.ItemData;
@@ -109,8 +109,8 @@ static class FasterWeaponWheelOpenPatch {
   [HarmonyTranspiler]
   static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) {
     foreach (var instruction in instructions) {
-      if (instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float
-          && (float)instruction.operand == 0.33f) {
+      if (instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float seconds
+          && seconds == 0.33f) {
         instruction.operand = WheelTiming.OpenHoldSeconds;
       }
       yield return instruction;
@@ -194,8 +194,8 @@ static class WheelAppearance {
     var container = containerField.GetValue(radial) as RectTransform;
     var cursor = cursorField.GetValue(radial) as RectTransform;
     var highlighter = highlighterField.GetValue(radial) as RectTransform;
-    var canvas = ((Component)radial).GetComponentInParent<Canvas>();
-    var canvasTransform = canvas ? ((Component)canvas.rootCanvas).transform as RectTransform : null;
+    var canvas = radial.GetComponentInParent<Canvas>();
+    var canvasTransform = canvas ? canvas.rootCanvas.transform as RectTransform : null;
     if (!container || !cursor || !canvasTransform) return;
     if (positionedRadial != radial) {
       positionedRadial = radial;

@@ -146,12 +146,12 @@ internal static class ReservedGear
         return true;
     }
 
-    private static System.Collections.Generic.List<ItemDrop.ItemData> Candidates(Player player, bool tools)
+    private static List<ItemDrop.ItemData> Candidates(Player player, bool tools)
     {
         var ordered = tools ? DualInventory.GearOrder(player.GetInventory()) :
             player.GetInventory().GetAllItemsInGridOrder();
-        var items = new System.Collections.Generic.List<ItemDrop.ItemData>();
-        var names = new System.Collections.Generic.HashSet<string>();
+        var items = new List<ItemDrop.ItemData>();
+        var names = new HashSet<string>();
         foreach (var item in ordered)
         {
             if (!Usable(item) || !(tools ? IsTool(item) : IsArrow(item)) || !names.Add(item.m_shared.m_name)) continue;
@@ -327,7 +327,7 @@ internal static class ReservedGear
             Time.unscaledTime < protectCloseUntil && RightItem.GetValue(player) == protectedTool));
     }
 
-    internal static void PutToolsOnSecondRow(System.Collections.Generic.List<int> cells, Inventory inventory)
+    internal static void PutToolsOnSecondRow(List<int> cells, Inventory inventory)
     {
         for (int i = 0; i < Math.Min(10, cells.Count); i++)
         {

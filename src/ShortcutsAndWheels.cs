@@ -235,7 +235,7 @@ internal static class BuildingToolToggle
         if (!IsBuildingTool(tool)) return;
         object result = AccessTools.Method(typeof(Humanoid), "HideHandItems")
             .Invoke(player, new object[] { false, true });
-        if (result is bool && (bool)result)
+        if (result is true)
         {
             hiddenTool = tool;
             SetPlaceMode(player, null);
@@ -378,7 +378,7 @@ internal static class FoodWheel
     internal static bool Include(ItemDrop.ItemData item) =>
         !preparedItems || item != null && wheelItems.Contains(item) && shownItems.Add(item);
 
-    private static void AddPotions(System.Collections.IEnumerable items)
+    private static void AddPotions(IEnumerable items)
     {
         if (items == null) return;
         foreach (object obj in items)
@@ -416,14 +416,14 @@ internal static class FoodWheel
         }
         if (storedList == null || !player || !food) return false;
         var allItems = player.GetInventory().GetAllItemsInGridOrder();
-        System.Collections.IEnumerable selected = null;
-        System.Collections.IEnumerable extras = null;
+        IEnumerable selected = null;
+        IEnumerable extras = null;
         try
         {
             if (foodSlots != null)
-                selected = foodSlots.Invoke(null, null) as System.Collections.IEnumerable;
+                selected = foodSlots.Invoke(null, null) as IEnumerable;
             if (extraItems != null)
-                extras = extraItems.Invoke(null, null) as System.Collections.IEnumerable;
+                extras = extraItems.Invoke(null, null) as IEnumerable;
         }
         catch (Exception) { selected = null; extras = null; }
         bool filter = selected == null;

@@ -52,7 +52,7 @@ static class WheelSkin
             }
         }
     }
-    static readonly System.Reflection.FieldInfo Elements = AccessTools.Field(typeof(RadialBase), "m_elements");
+    static readonly FieldInfo Elements = AccessTools.Field(typeof(RadialBase), "m_elements");
     static readonly Dictionary<RadialMenuElement, Image> skins = new Dictionary<RadialMenuElement, Image>();
     static readonly Dictionary<RadialMenuElement, Component> numbers = new Dictionary<RadialMenuElement, Component>();
     static readonly Dictionary<long, Sprite> sprites = new Dictionary<long, Sprite>();
@@ -172,7 +172,7 @@ static class WheelSkin
                 if (weapons)
                 {
                     Component numeral = ReservedGearHud.Label(element.transform, radial, kind.ToString(), new Vector2(36, 32), localPosition.normalized * (OuterRadius - localPosition.magnitude - 20), 22);
-                    if (numeral is Graphic) ((Graphic)numeral).color = new Color(.62f, .83f, 1f, 1f);
+                    if (numeral is Graphic graphic) graphic.color = new Color(.62f, .83f, 1f, 1f);
                     numbers[element] = numeral;
                 }
             }
