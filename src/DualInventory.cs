@@ -974,7 +974,7 @@ internal static class DualInventory {
       }
       float bottom = -specialTop + lowerHeight;
       if (craftingSupplies) {
-        float panelLeft = groupedWidth + 20f + 72f;
+        float panelLeft = groupedWidth + 20f + ItemInfoLayout.RightColumnShift;
         storageSupplyLeft = panelLeft;
         float craftingHeight = 2f * cell + 48f;
         Panel(gui, playerPanel, "CraftingSupplies", "SUPPLIES", new Vector2(panelLeft, 0),
@@ -997,7 +997,7 @@ internal static class DualInventory {
       Anchor(gridRoot, Vector2.zero, new Vector2(areaWidth, playerPanel.rect.height));
     }
     if (combinedStorage) {
-      float panelLeft = groupedWidth + 20f + 72f;
+      float panelLeft = groupedWidth + 20f + ItemInfoLayout.RightColumnShift;
       storageSupplyLeft = panelLeft;
       float suppliesHeight = Mathf.Max(2, Mathf.CeilToInt(supplyCells.Count / 10f)) * cell + 48f;
       Panel(gui, playerPanel, "Main", "SUPPLIES", new Vector2(panelLeft, 0),

@@ -296,7 +296,7 @@ internal static class ToolWheel
         if (openedThisHold || InventoryGui.IsVisible() || Hud.InRadial() ||
             Hud.IsPieceSelectionVisible() || player.InAttack() || player.InDodge()) return;
         held += Time.unscaledDeltaTime;
-        if (held < 0.25f || !Hud.instance || Hud.instance.m_radialMenu == null ||
+        if (held < WheelTiming.OpenHoldSeconds || !Hud.instance || Hud.instance.m_radialMenu == null ||
             RadialData.SO == null || RadialData.SO.ItemGroupConfig == null) return;
         bool directWeapons = ControllerForgePlugin.DirectWeapons != null &&
             ControllerForgePlugin.DirectWeapons.Value;
@@ -585,7 +585,7 @@ internal static class FoodWheel
         }
         if (openedThisHold) return;
         heldSeconds += Time.unscaledDeltaTime;
-        if (heldSeconds < 0.25f || Time.unscaledTime < nextOpenAttempt) return;
+        if (heldSeconds < WheelTiming.OpenHoldSeconds || Time.unscaledTime < nextOpenAttempt) return;
         if (!holdLogged)
         {
             Log.LogInfo("Food input held; checking whether wheel can open");
