@@ -93,6 +93,7 @@ internal static class DualInventory {
   private static GameObject cachedGroupFrame;
   private static Image[] groupFrameImages;
   private static ZNetScene bossDropScene;
+  private static ManualLogSource log;
 
   internal static object Get(object obj, string property) {
     Dictionary<string, PropertyInfo> byName;
@@ -511,7 +512,8 @@ internal static class DualInventory {
   }
 
   internal static void Log(string message) {
-    Logger.CreateLogSource("Controller Forge Inventory").LogWarning(message);
+    if (log == null) log = Logger.CreateLogSource("Controller Forge Inventory");
+    log.LogWarning(message);
   }
 
   internal static Sprite Frame() {
